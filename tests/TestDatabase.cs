@@ -6,6 +6,7 @@ using Apparatus;
 using Coordinator;
 using EvreTo.Bootstrap;
 using NpgsqlCommon;
+using Xunit;
 
 namespace EvreTo.NpgsqlDbProviders.Tests
 {
@@ -48,6 +49,18 @@ namespace EvreTo.NpgsqlDbProviders.Tests
             configure?.Invoke(setup);
             setup.Setup(environment);
             return setup;
+        }
+
+        /// <summary>
+        /// Polls until the condition holds, for at most fifteen seconds.
+        /// </summary>
+        public static async Task WaitUntilAsync(Func<Task<bool>> condition)
+        {
+            for (var waited = TimeSpan.Zero; !await condition(); waited += TimeSpan.FromMilliseconds(100))
+            {
+                Assert.True(waited < TimeSpan.FromSeconds(15), "waited too long");
+                await Task.Delay(100);
+            }
         }
 
         public async Task<List<object[]>> RowsAsync(string sql)
