@@ -26,4 +26,9 @@ namespace EvreTo.NpgsqlDbProviders.Tests
     {
         public string Text { get; set; }
     }
+
+    public class NameChanged : UpdateMessage
+    {
+        public string Name { get; set; }
+    }
 }
