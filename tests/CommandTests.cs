@@ -8,6 +8,7 @@ using Xunit;
 
 namespace EvreTo.NpgsqlDbProviders.Tests
 {
+    [Collection(TestDatabase.PollerCollection)]
     public class CommandTests
     {
         [Fact]

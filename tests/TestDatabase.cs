@@ -18,6 +18,12 @@ namespace EvreTo.NpgsqlDbProviders.Tests
     {
         public const string ConnectionName = "evreto";
 
+        /// <summary>
+        /// ApplicationEnding stops every poller in the process, so the tests that start or stop
+        /// pollers run one after another.
+        /// </summary>
+        public const string PollerCollection = "pollers";
+
         private TestDatabase(string schema, string prefix)
         {
             Schema = schema;

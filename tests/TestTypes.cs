@@ -31,4 +31,9 @@ namespace EvreTo.NpgsqlDbProviders.Tests
     {
         public string Name { get; set; }
     }
+
+    public class Greeted : EventBase
+    {
+        public string Text { get; set; }
+    }
 }
