@@ -13,7 +13,7 @@ bin=$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -n 1)
 port=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
 data=$(mktemp -d)
 chown postgres "$data"
-as_postgres() { runuser -u postgres -- "$@"; }
+as_postgres() { (cd "$data" && runuser -u postgres -- "$@"); }
 stop() {
 	as_postgres "$bin/pg_ctl" -D "$data/db" -m fast stop >/dev/null 2>&1 || true
 	rm -rf "$data"

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Text.Json;
 using System.Threading.Tasks;
 using EvreTo.CommandResults;
 using EvreTo.NpgsqlDbProviders.EnvironmentSetup;
@@ -23,11 +22,11 @@ namespace EvreTo.NpgsqlDbProviders.Tests
             await environment.CommandQueue.QueueAsync(new TextCommand { CommandId = 7, EnvironmentName = "queue", Text = "first" });
             await environment.CommandQueue.QueueAsync(new TextCommand { CommandId = 3, EnvironmentName = "queue", Text = "second" });
 
-            var rows = await database.RowsAsync("select command_id, command_name, command_details::text, environment_name from {SCHEMA}{PREFIX}commands_pending order by command_seq_id");
+            var rows = await database.RowsAsync("select command_id, command_name, command_details->>'Text', environment_name from {SCHEMA}{PREFIX}commands_pending order by command_seq_id");
             Assert.Equal(2, raised);
             Assert.Equal(new object[] { 7L, 3L }, rows.Select(row => row[0]));
             Assert.All(rows, row => Assert.Equal(typeof(TextCommand), Type.GetType((string)row[1])));
-            Assert.Equal(new[] { "first", "second" }, rows.Select(row => JsonDocument.Parse((string)row[2]).RootElement.GetProperty("Text").GetString()));
+            Assert.Equal(new[] { "first", "second" }, rows.Select(row => row[2]));
             Assert.All(rows, row => Assert.Equal("queue", row[3]));
         }
 
@@ -64,12 +63,12 @@ namespace EvreTo.NpgsqlDbProviders.Tests
             database.Setup<CommandQueueSubscriberSetup>(environment);
             await TestDatabase.WaitUntilAsync(async () => (await database.RowsAsync("select 1 from {SCHEMA}{PREFIX}commands_pending")).Count == 0);
 
-            var success = Assert.Single(await database.RowsAsync("select command_id, result_details::text from {SCHEMA}{PREFIX}commands_success"));
+            var success = Assert.Single(await database.RowsAsync("select command_id, result_details->>'Text' from {SCHEMA}{PREFIX}commands_success"));
             Assert.Equal(10L, success[0]);
-            Assert.Equal("OK", JsonDocument.Parse((string)success[1]).RootElement.GetProperty("Text").GetString());
-            var error = Assert.Single(await database.RowsAsync("select command_id, error_details::text from {SCHEMA}{PREFIX}commands_error"));
+            Assert.Equal("OK", success[1]);
+            var error = Assert.Single(await database.RowsAsync("select command_id, error_details->>'Message' from {SCHEMA}{PREFIX}commands_error"));
             Assert.Equal(20L, error[0]);
-            Assert.Equal("no text to run", JsonDocument.Parse((string)error[1]).RootElement.GetProperty("Message").GetString());
+            Assert.Equal("no text to run", error[1]);
             var logged = await database.RowsAsync("select command_id, has_failed from {SCHEMA}{PREFIX}logs_command where finished_execution order by finished_on");
             Assert.Equal(new object[] { 20L, 10L }, logged.Select(row => row[0]));
             Assert.Equal(new object[] { true, false }, logged.Select(row => row[1]));
@@ -91,9 +90,9 @@ namespace EvreTo.NpgsqlDbProviders.Tests
 
             await logger.NewCommandPostedAsync(new TextCommand { CommandId = first, EnvironmentName = "log", Text = "posted" });
             await logger.ReplaceCommandAsync(new TextCommand { CommandId = first, EnvironmentName = "other", Text = "replaced" });
-            var row = Assert.Single(await database.RowsAsync("select command_name, command_details::text, environment_name, finished_execution from {SCHEMA}{PREFIX}logs_command"));
+            var row = Assert.Single(await database.RowsAsync("select command_name, command_details->>'Text', environment_name, finished_execution from {SCHEMA}{PREFIX}logs_command"));
             Assert.Equal(typeof(TextCommand), Type.GetType((string)row[0]));
-            Assert.Equal("replaced", JsonDocument.Parse((string)row[1]).RootElement.GetProperty("Text").GetString());
+            Assert.Equal("replaced", row[1]);
             Assert.Equal("log", row[2]);
             Assert.Equal(false, row[3]);
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
-using System.Text.Json;
 using System.Threading.Tasks;
 using EvreTo.NpgsqlDbProviders.EnvironmentSetup;
 using Xunit;
@@ -22,9 +21,9 @@ namespace EvreTo.NpgsqlDbProviders.Tests
             Assert.Equal(first + 1, await environment.EventLogger.GenerateUniqueIdAsync());
             await environment.EventLogger.LogEventAsync(new Greeted { EventId = first, CommandId = 9, Ordinal = 2, EnvironmentName = "log", Text = "hello" });
 
-            var row = Assert.Single(await database.RowsAsync("select event_id, event_name, event_details::text, command_id, ordinal, environment_name from {SCHEMA}{PREFIX}logs_event"));
+            var row = Assert.Single(await database.RowsAsync("select event_id, event_name, event_details->>'Text', command_id, ordinal, environment_name from {SCHEMA}{PREFIX}logs_event"));
             Assert.Equal(typeof(Greeted), Type.GetType((string)row[1]));
-            Assert.Equal("hello", JsonDocument.Parse((string)row[2]).RootElement.GetProperty("Text").GetString());
+            Assert.Equal("hello", row[2]);
             Assert.Equal(new object[] { first, 9L, 2, "log" }, new[] { row[0], row[3], row[4], row[5] });
         }
 
@@ -37,10 +36,10 @@ namespace EvreTo.NpgsqlDbProviders.Tests
 
             await environment.PublishEventAsync(new Greeted { EventId = 4, CommandId = 9, Ordinal = 1, EnvironmentName = "publish", Text = "hello" });
 
-            var row = Assert.Single(await database.RowsAsync("select event_id, event_name, event_details::text, environment_name from {SCHEMA}{PREFIX}published_events"));
+            var row = Assert.Single(await database.RowsAsync("select event_id, event_name, event_details->>'Text', environment_name from {SCHEMA}{PREFIX}published_events"));
             Assert.Equal(4L, row[0]);
             Assert.Equal(typeof(Greeted), Type.GetType((string)row[1]));
-            Assert.Equal("hello", JsonDocument.Parse((string)row[2]).RootElement.GetProperty("Text").GetString());
+            Assert.Equal("hello", row[2]);
             Assert.Equal("publish", row[3]);
         }
 
