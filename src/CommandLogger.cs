@@ -75,8 +75,8 @@ public class CommandLogger : ICommandLogger
     }
 
     /// <summary>
-    /// Returns null when no log row exists for the id. The stored type name is resolved first so
-    /// the JSON is rebuilt as the concrete result type.
+    /// Returns null when no log row exists for the id, or the row holds no result. The stored
+    /// type name is resolved first so the JSON is rebuilt as the concrete result type.
     /// </summary>
     public async Task<CommandExecutionResult> GetExecutionResultAsync(long commandId)
     {
@@ -85,6 +85,10 @@ public class CommandLogger : ICommandLogger
         (await _dbAccess.ExecuteReaderAsync(getExecutionResultQuery, new NpgsqlParameter("command_id", commandId))).ForEachRecord(
             (dr) =>
             {
+                if (dr.IsDBNull(0))
+                {
+                    return;
+                }
                 // The column holds an assembly-qualified name; if the type cannot be loaded here,
                 // t is null and the next line fails.
                 Type t = Type.GetType(dr.GetString(0));

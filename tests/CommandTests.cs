@@ -95,6 +95,7 @@ namespace EvreTo.NpgsqlDbProviders.Tests
             Assert.Equal("replaced", row[1]);
             Assert.Equal("log", row[2]);
             Assert.Equal(false, row[3]);
+            Assert.Null(await logger.GetExecutionResultAsync(first));
 
             await logger.ExecutedSuccessfullyAsync(first, new TextResult { Text = "done" });
             Assert.Equal("done", Assert.IsType<TextResult>(await logger.GetExecutionResultAsync(first)).Text);
