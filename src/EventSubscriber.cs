@@ -78,22 +78,27 @@ namespace EvreTo.NpgsqlDbProviders
                 return (false, lastHandledEventSequenceId);
             }
             this.isRunning = true;
-            PublishedEvents publishedEvents = await this.PullFromDbAsync(lastHandledEventSequenceId);
+            try
+            {
+                PublishedEvents publishedEvents = await this.PullFromDbAsync(lastHandledEventSequenceId);
 
-            if (publishedEvents == null)
+                if (publishedEvents == null)
+                {
+                    return (false, lastHandledEventSequenceId);
+                }
+
+                // The stored JSON body may not carry the id, so the id from its row is copied onto the
+                // event.
+                publishedEvents.Event.EventId = publishedEvents.EventId;
+                lastHandledEventSequenceId = publishedEvents.EventSeqId;
+                await this.PublishEventAsync(publishedEvents.Event);
+
+                return (true, lastHandledEventSequenceId);
+            }
+            finally
             {
                 this.isRunning = false;
-                return (false, lastHandledEventSequenceId);
             }
-
-            // The stored JSON body may not carry the id, so the id from its row is copied onto the
-            // event.
-            publishedEvents.Event.EventId = publishedEvents.EventId;
-            lastHandledEventSequenceId = publishedEvents.EventSeqId;
-            await this.PublishEventAsync(publishedEvents.Event);
-            this.isRunning = false;
-
-            return (true, lastHandledEventSequenceId);
         }
 
         /// <summary>

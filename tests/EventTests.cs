@@ -57,6 +57,7 @@ namespace EvreTo.NpgsqlDbProviders.Tests
                 return Task.CompletedTask;
             });
             await environment.PublishEventAsync(new Greeted { EventId = 1, EnvironmentName = environment.Name, Text = "first" });
+            await database.Access.ExecuteNonQueryAsync(database.Access.ReplaceSchemaAndPrefix("insert into {SCHEMA}{PREFIX}published_events (event_id, event_name, event_details, environment_name) select 0, event_name, 'null', environment_name from {SCHEMA}{PREFIX}published_events"));
             await environment.PublishEventAsync(new Greeted { EventId = 2, EnvironmentName = environment.Name, Text = "second" });
             await database.Access.ExecuteNonQueryAsync(database.Access.ReplaceSchemaAndPrefix("update {SCHEMA}{PREFIX}published_events set event_id = event_id + 100"));
 
@@ -65,7 +66,7 @@ namespace EvreTo.NpgsqlDbProviders.Tests
             ApplicationEnvironment.EndApplication();
             await environment.PublishEventAsync(new Greeted { EventId = 3, EnvironmentName = environment.Name, Text = "third" });
 
-            Assert.Equal(new object[] { Coordinator.Execution.InstanceId, environment.Name, 2L }, Assert.Single(await database.RowsAsync("select instance_id, environment_name, event_seq_id from {SCHEMA}{PREFIX}last_handled_event")));
+            Assert.Equal(new object[] { Coordinator.Execution.InstanceId, environment.Name, 3L }, Assert.Single(await database.RowsAsync("select instance_id, environment_name, event_seq_id from {SCHEMA}{PREFIX}last_handled_event")));
             database.Setup<EventSubscriberSetup>(environment);
             await TestDatabase.WaitUntilAsync(() => Task.FromResult(handled.Count >= 3));
             ApplicationEnvironment.EndApplication();
