@@ -60,11 +60,13 @@ namespace EvreTo.NpgsqlDbProviders
         /// </summary>
         private bool isRunning;
         private bool stopThis;
+        private int loopNumber;
         private Thread thread;
 
         public void Dispose()
         {
             this.Stop();
+            ApplicationEnvironment.ApplicationEnding -= ApplicationEnvironment_ApplicationEnding;
         }
 
         /// <summary>
@@ -165,13 +167,13 @@ namespace EvreTo.NpgsqlDbProviders
 
         public void Start()
         {
-            // Flags any earlier loop to end before a new thread starts.
+            // The new loop number makes any earlier loop end after its current pass.
             this.Stop();
             this.stopThis = false;
             // The thread only starts the async loop; after its first await the loop runs on pool
             // threads.
             this.thread = new Thread(async state => await this.CheckForEventAsync(state));
-            this.thread.Start();
+            this.thread.Start(++this.loopNumber);
         }
 
         /// <summary>
@@ -212,7 +214,7 @@ namespace EvreTo.NpgsqlDbProviders
 
         private async Task CheckForEventAsync(object state)
         {
-            while (!this.stopThis)
+            while (!this.stopThis && (int)state == this.loopNumber)
             {
                 await this.ProcessPendingInQueueAsync();
                 Thread.Sleep(this.waitSpan);
