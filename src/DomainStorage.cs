@@ -28,14 +28,14 @@ namespace EvreTo.NpgsqlDbProviders
 			// instance before any of them runs.
 			getUpdatesQuery = _dbAccess.ReplaceSchemaAndPrefix(getUpdatesQuery);
 			pushUpdateQuery = _dbAccess.ReplaceSchemaAndPrefix(pushUpdateQuery);
-			getConstranintQuery = _dbAccess.ReplaceSchemaAndPrefix(getConstranintQuery);
+			getConstraintQuery = _dbAccess.ReplaceSchemaAndPrefix(getConstraintQuery);
 			pushUniqueConstraintQuery = _dbAccess.ReplaceSchemaAndPrefix(pushUniqueConstraintQuery);
 		}
 
 		ISingleDatabaseAccess _dbAccess;
 
 		string getUpdatesQuery = "select event_name, event_details from {SCHEMA}{PREFIX}domain_update_messages where domain_id=:domain_id and domain_name=:domain_name and context_key=:context_key order by domain_update_ordinal asc";
-		string getConstranintQuery = "select command_id, domain_id, domain_name, context_key, environment_name, unique_value from {SCHEMA}{PREFIX}domain_unique_constraints where environment_name=:environment_name and unique_value=:unique_value";
+		string getConstraintQuery = "select command_id, domain_id, domain_name, context_key, environment_name, unique_value from {SCHEMA}{PREFIX}domain_unique_constraints where environment_name=:environment_name and unique_value=:unique_value";
 		string pushUpdateQuery = @"insert into {SCHEMA}{PREFIX}domain_update_messages 
 					(event_id, command_id, ordinal, event_name, event_details, domain_id, domain_name, context_key, domain_update_ordinal, previous_event_id, environment_name)
 				values (:event_id, :command_id, :ordinal, :event_name, :event_details, :domain_id, :domain_name, :context_key, :domain_update_ordinal, :previous_event_id, :environment_name)";
@@ -135,7 +135,7 @@ namespace EvreTo.NpgsqlDbProviders
 		/// </summary>
 		public async Task<UniqueConstraint> GetUniqueConstraintAsync(String environmentName, String uniqueValue)
 		{
-			var reader = await _dbAccess.ExecuteReaderAsync(getConstranintQuery,
+			var reader = await _dbAccess.ExecuteReaderAsync(getConstraintQuery,
 				new NpgsqlParameter("environment_name", environmentName),
 				new NpgsqlParameter("unique_value", uniqueValue));
 			UniqueConstraint constraint = null;
