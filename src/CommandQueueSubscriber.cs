@@ -19,7 +19,7 @@ namespace EvreTo.NpgsqlDbProviders;
 public class CommandQueueSubscriber : ICommandQueueSubscriber
 {
     private readonly ISingleDatabaseAccess _dbAccess;
-    private readonly string deleteFirstQuery = "delete from {SCHEMA}{PREFIX}commands_pending where command_id=:command_id";
+    private readonly string deleteCommandQuery = "delete from {SCHEMA}{PREFIX}commands_pending where command_id=:command_id";
     /// <summary>
     /// Ordered by command_seq_id rather than command_id, so queue order follows the insert
     /// sequence, not the number handed out; returns no row on an empty queue.
@@ -31,7 +31,7 @@ public class CommandQueueSubscriber : ICommandQueueSubscriber
     public CommandQueueSubscriber(ISingleDatabaseAccess dbAccess)
     {
         _dbAccess = dbAccess;
-        deleteFirstQuery = _dbAccess.ReplaceSchemaAndPrefix(deleteFirstQuery);
+        deleteCommandQuery = _dbAccess.ReplaceSchemaAndPrefix(deleteCommandQuery);
         pushToSuccessQuery = _dbAccess.ReplaceSchemaAndPrefix(pushToSuccessQuery);
         pushToErrorQuery = _dbAccess.ReplaceSchemaAndPrefix(pushToErrorQuery);
         firstPendingQuery = _dbAccess.ReplaceSchemaAndPrefix(firstPendingQuery);
@@ -116,6 +116,6 @@ public class CommandQueueSubscriber : ICommandQueueSubscriber
     {
         // Deletes by id, not position, so any pending command can be removed; an unknown id
         // deletes nothing.
-        await _dbAccess.ExecuteNonQueryAsync(deleteFirstQuery, new NpgsqlParameter("command_id", commandId));
+        await _dbAccess.ExecuteNonQueryAsync(deleteCommandQuery, new NpgsqlParameter("command_id", commandId));
     }
 }
