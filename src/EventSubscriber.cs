@@ -110,16 +110,16 @@ namespace EvreTo.NpgsqlDbProviders
         public async Task<PublishedEvents> PullFromDbAsync(long lastHandledEventSequenceId)
         {
             PublishedEvents publishedEvents = null;
-            IDataReader publishedEvent = null;
+            IDataReader reader = null;
             try
             {
                 if (lastHandledEventSequenceId > -1)
                 {
-                    publishedEvent = await this._dbAccess.ExecuteReaderAsync(pullEventWithWhereSql, new NpgsqlParameter("event_seq_id", lastHandledEventSequenceId));
+                    reader = await this._dbAccess.ExecuteReaderAsync(pullEventWithWhereSql, new NpgsqlParameter("event_seq_id", lastHandledEventSequenceId));
                 }
                 else
                 {
-                    publishedEvent = await this._dbAccess.ExecuteReaderAsync(pullEventSql);
+                    reader = await this._dbAccess.ExecuteReaderAsync(pullEventSql);
                 }
             }
             catch (Exception e)
@@ -132,11 +132,11 @@ namespace EvreTo.NpgsqlDbProviders
             try
             {
                 // The query has limit 1, so this loop runs at most once.
-                while (publishedEvent.Read())
+                while (reader.Read())
                 {
-                    var eventSeqId = publishedEvent.GetInt64(0);
-                    var eventId = publishedEvent.GetInt64(1);
-                    eventTypeName = publishedEvent.GetString(2);
+                    var eventSeqId = reader.GetInt64(0);
+                    var eventId = reader.GetInt64(1);
+                    eventTypeName = reader.GetString(2);
                     var eventType = Type.GetType(eventTypeName);
 
                     // The last handled position is saved before the event body is read and before
@@ -146,9 +146,9 @@ namespace EvreTo.NpgsqlDbProviders
                     Coordinator.Logger.Trace("Loading Event EventId: {0}, Type:{1}, InstanceId: {2}, Environment: {3}", eventId, eventType, Coordinator.Execution.InstanceId, this.environment.Name);
                     publishedEvents = new PublishedEvents
                     {
-                        EventSeqId = publishedEvent.GetInt64(0),
-                        EventId = publishedEvent.GetInt64(1),
-                        Event = (EventBase)eventType.ObjectFromJson(publishedEvent.GetString(3)),
+                        EventSeqId = reader.GetInt64(0),
+                        EventId = reader.GetInt64(1),
+                        Event = (EventBase)eventType.ObjectFromJson(reader.GetString(3)),
                     };
                 }
             }
@@ -159,7 +159,7 @@ namespace EvreTo.NpgsqlDbProviders
             finally
             {
                 // Runs even when reading fails, so the reader is released in every case.
-                publishedEvent.CloseSafely();
+                reader.CloseSafely();
             }
 
             return publishedEvents;
