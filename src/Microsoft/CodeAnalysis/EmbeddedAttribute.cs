@@ -2,7 +2,7 @@ namespace Microsoft.CodeAnalysis
 {
     using System;
     /// <summary>
-    /// Embedded Attributes are required for certain anaylstic features
+    /// Embedded Attributes are required for certain analytic features
     /// </summary>
     sealed class EmbeddedAttribute : System.Attribute
     {

@@ -1,7 +1,7 @@
 namespace System.Runtime.CompilerServices
 {
     /// <summary>
-    /// Nullable attributes are automatically added when using the nuallble annotation.
+    /// Nullable attributes are automatically added when using the nullable annotation.
     /// </summary>
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Method | AttributeTargets.Interface | AttributeTargets.Delegate, AllowMultiple = false, Inherited = false)]
     sealed partial class NullableContextAttribute : Attribute
@@ -15,7 +15,7 @@ namespace System.Runtime.CompilerServices
     }
 
     /// <summary>
-    /// Nullable attributes are automatically added when using the nuallble annotation.
+    /// Nullable attributes are automatically added when using the nullable annotation.
     /// </summary>
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Event | AttributeTargets.Parameter | AttributeTargets.ReturnValue | AttributeTargets.GenericParameter, AllowMultiple = false, Inherited = false)]
     sealed partial class NullableAttribute : Attribute
